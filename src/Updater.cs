@@ -126,7 +126,7 @@ public class Updater
     {
         long have = File.Exists(part) ? new FileInfo(part).Length : 0;
         // A .part that is already full goes straight to the check.
-        if (have >= f.size) return;
+        if (File.Exists(part) && have >= f.size) return;
         HttpWebRequest request = Request(new Uri(endpoint, "objects/" + f.sha256));
         if (have > 0) request.AddRange(have);
         using (cancel.Register(request.Abort))
