@@ -83,8 +83,7 @@ public class InstallWindow : Form
         bool shortcutChecked=shortcut.Checked,openChecked=open.Checked;
         try{
             await GameRuntime.Ensure(this,cancellation.Token,Report);
-            Func<Result> work=delegate{return InstallService.Install(root,"https://game-updates.example/updates/",Report,cancellation.Token);};
-            Result result=await Task.Run(work);
+            Result result=await Task.Run(delegate{return InstallService.Install(root,"https://game-updates.example/updates/",Report,cancellation.Token);});
             string extra="";
             // A shortcut failure does not fail the install; it only appends a hint to the final
             // status text.
